@@ -30,12 +30,13 @@ namespace Relocate {
             try {
                 var insns = new X86Instruction[minLength];
                 var count = X86CodeRelocator.DecodeBlock(code, srcIp, is64, minLength, insns, out var blockLength);
-                foreach (var insn in insns.AsSpan(0, count)) {
+                var block = insns.AsSpan(0, count);
+                foreach (var insn in block) {
                     Console.WriteLine($"{insn.Offset:x4} {insn.Length,2} {insn.Kind,-13} {insn.Target:x}");
                 }
 
                 var output = new byte[count * MaxEncodedSize + MaxJumpBackSize];
-                var length = X86CodeRelocator.Encode(code, srcIp, insns.AsSpan(0, count), blockLength, is64, dstIp, output);
+                var length = X86CodeRelocator.Encode(code, srcIp, block, blockLength, is64, dstIp, output);
                 Console.WriteLine(Convert.ToHexString(output, 0, length).ToLowerInvariant());
                 return 0;
             } catch (Exception e) when (e is InvalidOperationException or ArgumentException) {
