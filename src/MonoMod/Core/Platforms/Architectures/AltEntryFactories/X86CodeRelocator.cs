@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 
 namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
     /// <summary>
