@@ -145,11 +145,11 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
                         }
 
                         code.Slice(insn.Offset, insn.Length).CopyTo(dst);
-                        var hostEnd = ip + (uint) insn.Length;
-                        if (is64 && !FitsRel32(target, hostEnd)) {
+                        var instructionEnd = ip + (uint) insn.Length;
+                        if (is64 && !FitsRel32(target, instructionEnd)) {
                             throw new InvalidOperationException($"Relative operand at 0x{srcIp + (uint) insn.Offset:x16} cannot reach 0x{target:x16} from 0x{ip:x16}");
                         }
-                        WriteInt32(dst[insn.RelOffset..], Rel32(target, hostEnd));
+                        WriteInt32(dst[insn.RelOffset..], Rel32(target, instructionEnd));
                         break;
                     }
                     case X86RelocKind.Jmp: {

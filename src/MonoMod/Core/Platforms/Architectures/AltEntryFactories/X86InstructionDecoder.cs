@@ -179,7 +179,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
 
             var pos = 0;
             var opSizePrefix = false;
-            var addr16 = false;
+            var addressSizePrefix = false;
             var repnePrefix = false;
             var legacyPrefix = false;
             byte rexByte = 0;
@@ -203,7 +203,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
                         rexByte = 0;
                         continue;
                     case 0x67:
-                        addr16 = true;
+                        addressSizePrefix = true;
                         rexByte = 0;
                         continue;
                     case 0xf2:
@@ -224,7 +224,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
 
             // D5 is REX2 only in 64-bit mode. In 32-bit mode it falls through to the one-byte map.
             var rex2 = is64 && opcode == 0xd5;
-            var rex2m4 = false;
+            var rex2Map1 = false;
             if (rex2) {
                 if (rexByte != 0) {
                     throw Unsupported(ip, "REX2 preceded by REX");
@@ -234,7 +234,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
                 // The low nibble of the REX2 payload is turned into an equivalent REX byte, and
                 // bit 7 selects the 0F map.
                 rexByte = (byte) (0x40 | (rex2Byte & 0x0f));
-                rex2m4 = (rex2Byte & 0x80) != 0;
+                rex2Map1 = (rex2Byte & 0x80) != 0;
                 opcode = Next(code, ref pos, ip);
             }
 
@@ -244,20 +244,20 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
 
             // This is the address size: 64-bit mode gives 64, or 32 with 67. 32-bit mode gives 32,
             // or 16 with 67.
-            var defaultSize = is64 ? addr16 ? 32 : 64 : addr16 ? 16 : 32;
+            var addressSize = is64 ? addressSizePrefix ? 32 : 64 : addressSizePrefix ? 16 : 32;
             var opcodeByte = opcode;
-            var opOnly = false;
+            var inOneByteMap = false;
             var escape0F = false;
 
             Op op;
             if (rex2) {
-                if (rex2m4) {
+                if (rex2Map1) {
                     escape0F = true;
                     // Under REX2 in the 0F map, 0F 8x and the 30–3F row are rejected.
                     op = opcodeByte is >= 0x80 and <= 0x8f || opcodeByte is >= 0x30 and <= 0x3f ? Op.Invalid : TwoByteMap[opcodeByte];
                     if (opcodeByte == 0x78 && (opSizePrefix || repnePrefix)) op |= Op.Imm16;
                 } else {
-                    opOnly = true;
+                    inOneByteMap = true;
                     // Under REX2 with W clear, A1 takes an 8-byte immediate. These rows and 0F are
                     // rejected.
                     op = opcodeByte switch {
@@ -339,7 +339,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
                         break;
                 }
             } else {
-                opOnly = true;
+                inOneByteMap = true;
                 op = OneByteMap[opcodeByte];
             }
 
@@ -356,7 +356,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
 
                 // mod 3 names a register and has no displacement.
                 if (mod != 3 && (op & Op.RegOnly) == 0) {
-                    if (defaultSize == 16) {
+                    if (addressSize == 16) {
                         // In 16-bit addressing, mod 0 with rm 6 is a bare disp16, mod 1 is disp8
                         // and mod 2 is disp16.
                         var displacement = mod switch {
@@ -388,18 +388,18 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
             // are counted.
             var relativeOperandPos = pos;
             // Rel and ImmZ operands are never 8 bytes, even with REX.W.
-            var branchOperandSize = opSize16 ? 2 : 4;
+            var zOperandSize = opSize16 ? 2 : 4;
             if ((op & Op.Imm8) != 0) pos++;
             if ((op & Op.Imm16) != 0) pos += 2;
             if ((op & Op.Imm32) != 0) pos += 4;
             if ((op & Op.Imm64) != 0) pos += 8;
-            if ((op & Op.ImmZ) != 0) pos += branchOperandSize;
-            if ((op & Op.ImmV) != 0) pos += w ? 8 : branchOperandSize;
-            if ((op & Op.Moffs) != 0) pos += defaultSize / 8;
-            if ((op & Op.FarPtr) != 0) pos += branchOperandSize + 2;
+            if ((op & Op.ImmZ) != 0) pos += zOperandSize;
+            if ((op & Op.ImmV) != 0) pos += w ? 8 : zOperandSize;
+            if ((op & Op.Moffs) != 0) pos += addressSize / 8;
+            if ((op & Op.FarPtr) != 0) pos += zOperandSize + 2;
             if ((op & Op.Rel8) != 0) pos++;
-            if ((op & Op.RelZ) != 0) pos += branchOperandSize;
-            if ((op & Op.Group3) != 0 && ((modRm >> 3) & 7) < 2) pos += opcode == 0xf6 ? 1 : branchOperandSize;
+            if ((op & Op.RelZ) != 0) pos += zOperandSize;
+            if ((op & Op.Group3) != 0 && ((modRm >> 3) & 7) < 2) pos += opcode == 0xf6 ? 1 : zOperandSize;
 
             // The final length check also covers the bytes skipped without Next.
             if (pos > MaxInstructionLength) {
@@ -408,7 +408,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
 
             insn.Length = pos;
             insn.Flags = (opSize16 ? X86InstructionFlags.OperandSize16 : X86InstructionFlags.None) |
-                (addr16 ? X86InstructionFlags.AddressSizePrefix : X86InstructionFlags.None);
+                (addressSizePrefix ? X86InstructionFlags.AddressSizePrefix : X86InstructionFlags.None);
 
             // Relative operands are measured from the end of the whole instruction, immediates
             // included.
@@ -419,7 +419,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
                 insn.Kind = X86RelocKind.RipRelative;
                 insn.RelOffset = (byte) ripRelativePos;
                 displacementValue = ReadInt32(code, ripRelativePos);
-            } else if (opOnly && opcodeByte == 0xc7 && modRm == 0xf8) {
+            } else if (inOneByteMap && opcodeByte == 0xc7 && modRm == 0xf8) {
                 insn.Kind = X86RelocKind.RelOperand;
                 insn.RelOffset = (byte) relativeOperandPos;
                 displacementValue = opSize16
@@ -458,7 +458,7 @@ namespace MonoMod.Core.Platforms.Architectures.AltEntryFactories {
             target = nextIp + (ulong) displacementValue;
             if (opSize16 && insn.Kind != X86RelocKind.RipRelative) {
                 target &= 0xffff;
-            } else if (!is64 || (insn.Kind == X86RelocKind.RipRelative && addr16)) {
+            } else if (!is64 || (insn.Kind == X86RelocKind.RipRelative && addressSizePrefix)) {
                 target &= 0xffffffff;
             }
 
