@@ -13,19 +13,19 @@ namespace BepInEx.AssemblyPublicizer
         /// <summary>
         /// Constructs a new instance of the <see cref="OriginalAttributesAttribute"/> class for the provided type attributes.
         /// </summary>
-        /// <param name="f">The original type attributes.</param>
-        public OriginalAttributesAttribute(TypeAttributes f) { }
+        /// <param name="attributes">The original type attributes.</param>
+        public OriginalAttributesAttribute(TypeAttributes attributes) { }
 
         /// <summary>
         /// Constructs a new instance of the <see cref="OriginalAttributesAttribute"/> class for the provided method attributes.
         /// </summary>
-        /// <param name="f">The original method attributes.</param>
-        public OriginalAttributesAttribute(MethodAttributes f) { }
+        /// <param name="attributes">The original method attributes.</param>
+        public OriginalAttributesAttribute(MethodAttributes attributes) { }
 
         /// <summary>
         /// Constructs a new instance of the <see cref="OriginalAttributesAttribute"/> class for the provided field attributes.
         /// </summary>
-        /// <param name="f">The original field attributes.</param>
-        public OriginalAttributesAttribute(FieldAttributes f) { }
+        /// <param name="attributes">The original field attributes.</param>
+        public OriginalAttributesAttribute(FieldAttributes attributes) { }
     }
 }
